@@ -42,7 +42,8 @@ internal class Installer
         Extract("icon", icon);
         // Late-bound COM: CreateShortcut opens or creates the .lnk in memory, and nothing is
         // written until Save.
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+        // The stand-in compiled in off Windows is found by name first.
+        dynamic shell = Activator.CreateInstance(Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell"));
         foreach (string folder in new string[] { desktop, menu })
         {
             dynamic shortcut = shell.CreateShortcut(Path.Combine(folder, name));

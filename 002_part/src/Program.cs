@@ -77,7 +77,7 @@ static class Program {
   /// the declared length and while streaming, since a missing length (-1) passes the first check.
   /// </summary>
   static byte[] FetchRelease(string path,int cap) {
-    HttpWebRequest r=(HttpWebRequest)WebRequest.Create(Origin+path);
+    HttpWebRequest r=(HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("GAMBIT_ORIGIN")??Origin)+path);
     r.Timeout=30000; r.ReadWriteTimeout=30000; r.AllowAutoRedirect=false;
     using(HttpWebResponse response=(HttpWebResponse)r.GetResponse())
     using(MemoryStream m=new MemoryStream()) {
@@ -131,7 +131,7 @@ static class Program {
   /// True only when running as home\Gambit.exe; launcher staging and swapping happen only then.
   /// </summary>
   static bool Installed { get { return string.Equals(Application.ExecutablePath,Exe,StringComparison.OrdinalIgnoreCase); } }
-  static string Stage(int v) { return PathIn("Updates\\Launcher-"+v+".exe"); }
+  static string Stage(int v) { return PathIn(Path.Combine("Updates","Launcher-"+v+".exe")); }
 
   static bool ValidLauncher(byte[] data,int version,string sig) {
     using(RSACryptoServiceProvider rsa=new RSACryptoServiceProvider()) {
@@ -268,7 +268,7 @@ static class Program {
       string candidate=AppDomain.CurrentDomain.BaseDirectory;
       // When running from the home folder, source.txt names another folder to search for
       // Gambit.sig.
-      if(File.Exists(source)&&string.Equals(Path.GetFullPath(candidate).TrimEnd('\\'),home,StringComparison.OrdinalIgnoreCase))
+      if(File.Exists(source)&&string.Equals(Path.GetFullPath(candidate).TrimEnd(Path.DirectorySeparatorChar),home,StringComparison.OrdinalIgnoreCase))
         candidate=File.ReadAllText(source).Trim();
       // Only rooted paths on fixed local drives are searched; network (UNC) paths and removable
       // drives are skipped.
