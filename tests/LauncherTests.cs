@@ -14,21 +14,21 @@ public class LauncherTests {
     string home=Support.Fresh(), title=null, href=null;
     Support.RunWindow(async (w,core)=>{ title=w.Text; href=await core.ExecuteScriptAsync("location.href"); return true; });
     Assert.Equal("Gambit • Échecs",title);
-    // Mono reads the state back from the X server, which has no window manager here: ask before it is shown.
-    using(GameWindow shown=new GameWindow()) Assert.Equal(FormWindowState.Maximized,shown.WindowState);
     Assert.Equal("\"https://gambit.local/Gambit.html\"",href);
     Assert.True(File.Exists(Path.Combine(home,"app","Gambit.html")));
     Assert.True(File.Exists(Path.Combine(home,"WebView2Loader.dll")));
+    // Mono reads the state back from an X server with no window manager here: ask before it is shown.
+    using(GameWindow unshown=new GameWindow()) Assert.Equal(FormWindowState.Maximized,unshown.WindowState);
   }
 
   [Fact]
-  public void SmokeRunCountsTheOfflinePiecesAndFailsWithoutTheBrowser() {
-    string dir=Support.TempDir();
+  public void SmokeRunCountsTheOfflinePiecesAndLogsAFailure() {
+    string dir=Support.TempDir(), log=Path.Combine(dir,"native-test.log");
     Assert.Equal(0,Support.Mono(Support.Launcher,"--smoke",dir));
-    Assert.Equal("offline pieces 32",File.ReadAllText(Path.Combine(dir,"native-test.log")));
+    Assert.Equal("offline pieces 32",File.ReadAllText(log));
     Assert.True(Directory.Exists(Path.Combine(dir,"appTest")));
     Assert.Equal(1,Support.Mono(Support.Launcher,"--smoke",dir,unset:"GAMBIT_WEBVIEW"));
-    Assert.Contains("Exception",File.ReadAllText(Path.Combine(dir,"native-test.log")));
+    Assert.Contains("Exception",File.ReadAllText(log));
   }
 
   [Fact]
@@ -72,7 +72,7 @@ public class LauncherTests {
     try {
       using(Boxes boxes=new Boxes(DialogResult.Yes)) {
         Support.RunWindow(async (w,core)=>{
-          if(handled.Count==0) core.NewWindowRequested+=(s,e)=>handled.Add(e.Handled);
+          core.NewWindowRequested+=(s,e)=>handled.Add(e.Handled);
           await core.ExecuteScriptAsync("window.open('mailto:a@example.org');window.open('https://example.org/x')");
           await Task.Delay(1000);
           return true;
@@ -87,16 +87,15 @@ public class LauncherTests {
   [DllImport("libc")] static extern int dup(int fd);
   [DllImport("libc")] static extern int dup2(int fd,int fd2);
   [DllImport("libc")] static extern int open(string path,int flags,int mode);
-  [DllImport("libc")] static extern int close(int fd);
 
   [Fact]
   public void InviteFlashesTheWindowOnlyWhileItLacksFocus() {
     Support.Fresh();
     string log=Path.Combine(Support.TempDir(),"stdout");
     int away=-1, focused=-1;
-    // The Windows API stand-in prints a line for each flash on this process's standard output.
-    int capture=open(log,577,420), saved=dup(1); // O_WRONLY|O_CREAT|O_TRUNC, 0644
-    dup2(capture,1);
+    // The Windows API stand-in prints a line for each flash on standard output: catch it in log.
+    int saved=dup(1);
+    dup2(open(log,577,420),1); // O_WRONLY|O_CREAT|O_TRUNC, 0644
     try {
       Support.RunWindow(async (w,core)=>{
         Form other=new Form();
@@ -110,7 +109,7 @@ public class LauncherTests {
         focused=File.ReadAllLines(log).Length;
         return true;
       });
-    } finally { dup2(saved,1); close(capture); }
+    } finally { dup2(saved,1); }
     Assert.Equal(1,away);
     Assert.Equal(1,focused);
   }

@@ -44,7 +44,7 @@ public class ReleaseTests:IClassFixture<Releases> {
     Support.RunWindow(async (w,core)=>{ text=await core.ExecuteScriptAsync("document.querySelector('p').textContent"); return true; });
     Assert.Equal("\"v2\"",text);
     Assert.Equal(Page,File.ReadAllBytes(Path.Combine(home,"app","Gambit.html")));
-    Assert.Equal(10008,Support.Get("current"));
+    Assert.Equal(10008,Support.Field("current").GetValue(null));
   }
 
   /// <summary>Makes home/Gambit.exe the test host, so that the launcher runs as installed.</summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -21,33 +22,29 @@ static class Support {
   public static readonly string HostExe=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Host.exe");
   static readonly RSACryptoServiceProvider rsa=new RSACryptoServiceProvider(2048);
 
-  public static string TempDir() { string d=Path.Combine(Path.GetTempPath(),"gambit-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+  public static string TempDir() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"gambit-"+Guid.NewGuid().ToString("N"))).FullName; }
 
-  /// <summary>A new per-user data folder and desktop, no release server, and the launcher's statics as at start; returns home.</summary>
+  // A new data folder, desktop and working folder, no release server, the tests' key; returns home.
   public static string Fresh() {
     string root=TempDir();
     Environment.SetEnvironmentVariable("XDG_DATA_HOME",root);
-    Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR",Path.Combine(root,"Desktop"));
-    Directory.CreateDirectory(Path.Combine(root,"Desktop"));
+    Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR",Directory.CreateDirectory(Path.Combine(root,"Desktop")).FullName);
     Environment.SetEnvironmentVariable("GAMBIT_ORIGIN","http://127.0.0.1:1/");
     Environment.CurrentDirectory=root;
-    Set("current",Program.Build); Set("ready",0); Set("key",rsa.ToXmlString(false));
+    Field("current").SetValue(null,Program.Build); Field("ready").SetValue(null,0); Field("key").SetValue(null,rsa.ToXmlString(false));
     return Program.home=Path.Combine(root,"GambitChess");
   }
 
-  public static void Set(string field,object value) { typeof(Program).GetField(field,BindingFlags.NonPublic|BindingFlags.Static).SetValue(null,value); }
-  public static object Get(string field) { return typeof(Program).GetField(field,BindingFlags.NonPublic|BindingFlags.Static).GetValue(null); }
-
+  public static FieldInfo Field(string name) { return typeof(Program).GetField(name,BindingFlags.NonPublic|BindingFlags.Static); }
   public static string Hash(byte[] data) { return BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-",""); }
   public static string Sign(string message) { return Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(message),CryptoConfig.MapNameToOID("SHA256"))); }
-  /// <summary>The two-line signature file of a page ("Gambit") or launcher ("GambitWindows").</summary>
   public static string Sig(string kind,int v,byte[] content) { return v+"\n"+Sign(kind+":"+v+":"+Hash(content)); }
 
-  /// <summary>Runs a .exe under mono, with the test host's settings; returns its exit code.</summary>
+  // Runs exe under mono with the test host's settings: it closes the window whose title holds title.
   public static int Mono(string exe,string args,string dir,string title="Échecs",string unset=null) {
     ProcessStartInfo info=new ProcessStartInfo("mono","\""+exe+"\" "+args){UseShellExecute=false,WorkingDirectory=dir};
     info.EnvironmentVariables["GAMBIT_TEST_LAUNCHER"]=Launcher;
-    info.EnvironmentVariables["GAMBIT_TEST_KEY"]=(string)Get("key");
+    info.EnvironmentVariables["GAMBIT_TEST_KEY"]=rsa.ToXmlString(false);
     info.EnvironmentVariables["GAMBIT_TEST_TITLE"]=title;
     if(unset!=null) info.EnvironmentVariables.Remove(unset);
     using(Process p=Process.Start(info)) { Assert.True(p.WaitForExit(120000)); return p.ExitCode; }
@@ -58,7 +55,7 @@ static class Support {
     Assert.True(condition());
   }
 
-  /// <summary>Runs the launcher's Main in this process; step runs on its UI thread until it returns true, then the window closes.</summary>
+  // Runs the launcher's Main here; once the page has loaded, step runs on the UI thread until it returns true.
   public static void RunWindow(Func<GameWindow,CoreWebView2,Task<bool>> step) {
     bool busy=false; Exception error=null; DateTime end=DateTime.Now.AddSeconds(60);
     using(System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=200}) {
@@ -67,7 +64,7 @@ static class Support {
         if(busy||w==null) return;
         busy=true;
         try {
-          CoreWebView2 core=((WebView2)typeof(GameWindow).GetField("browser",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(w)).CoreWebView2;
+          CoreWebView2 core=((WebView2)w.Controls[0]).CoreWebView2;
           if(DateTime.Now>end||core!=null&&await core.ExecuteScriptAsync("location.href")!="null"&&await step(w,core)) w.Close();
         } catch(Exception e) { error=e; w.Close(); }
         busy=false;
@@ -75,12 +72,12 @@ static class Support {
       timer.Start();
       Program.Main(new string[0]);
     }
-    Assert.True(DateTime.Now<=end,"the window was closed by the time-out");
+    Assert.True(DateTime.Now<=end,"time-out");
     if(error!=null) throw error;
   }
 }
 
-/// <summary>Answers the message boxes that this thread shows, in order, and keeps their texts.</summary>
+// Answers the message boxes of this thread in order, and keeps their texts.
 sealed class Boxes:IDisposable {
   public readonly List<string> Texts=new List<string>();
   readonly System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=200};
@@ -101,27 +98,26 @@ sealed class Boxes:IDisposable {
   public void Dispose() { timer.Dispose(); }
 }
 
-/// <summary>The release server: Python's own file server on a folder of this machine, which GAMBIT_ORIGIN names.</summary>
+// The release server: Python's own file server on Root.
 public sealed class Releases:IDisposable {
   public readonly string Root=Support.TempDir();
   readonly Process server;
-  public readonly string Origin;
+  readonly int port;
 
   public Releases() {
-    TcpListener free=new TcpListener(System.Net.IPAddress.Loopback,0); free.Start();
-    int port=((System.Net.IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+    TcpListener free=new TcpListener(IPAddress.Loopback,0); free.Start();
+    port=((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
     server=Process.Start(new ProcessStartInfo("python3","-m http.server --bind 127.0.0.1 "+port+" --directory \""+Root+"\""){UseShellExecute=false,RedirectStandardError=true});
     server.BeginErrorReadLine();
-    Origin="http://127.0.0.1:"+port+"/";
     Support.WaitFor(delegate{try{new TcpClient("127.0.0.1",port).Close();return true;}catch{return false;}});
   }
 
-  /// <summary>Publishes content as version v under kind.sig and v/name.bin; sig replaces the signature file when given.</summary>
+  // Publishes content as version v under kind.sig ("latest" or "windows") and v/name.bin.
   public void Publish(string kind,string name,int v,byte[] content,string sig=null) {
     Directory.CreateDirectory(Path.Combine(Root,v.ToString()));
     File.WriteAllBytes(Path.Combine(Root,v+"/"+name+".bin"),content);
     File.WriteAllText(Path.Combine(Root,kind+".sig"),sig??Support.Sig(kind=="latest"?"Gambit":"GambitWindows",v,content));
-    Environment.SetEnvironmentVariable("GAMBIT_ORIGIN",Origin);
+    Environment.SetEnvironmentVariable("GAMBIT_ORIGIN","http://127.0.0.1:"+port+"/");
   }
 
   public void Dispose() { server.Kill(); }
