@@ -21,6 +21,7 @@ static class Support {
   public static readonly string Launcher=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Gambit.exe");
   public static readonly string HostExe=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Host.exe");
   static readonly RSACryptoServiceProvider rsa=new RSACryptoServiceProvider(2048);
+  static readonly string PublicKey=rsa.ToXmlString(false);
 
   public static string TempDir() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"gambit-"+Guid.NewGuid().ToString("N"))).FullName; }
 
@@ -31,7 +32,7 @@ static class Support {
     Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR",Directory.CreateDirectory(Path.Combine(root,"Desktop")).FullName);
     Environment.SetEnvironmentVariable("GAMBIT_ORIGIN","http://127.0.0.1:1/");
     Environment.CurrentDirectory=root;
-    Field("current").SetValue(null,Program.Build); Field("ready").SetValue(null,0); Field("key").SetValue(null,rsa.ToXmlString(false));
+    Field("current").SetValue(null,Program.Build); Field("ready").SetValue(null,0); Field("key").SetValue(null,PublicKey);
     return Program.home=Path.Combine(root,"GambitChess");
   }
 
@@ -44,7 +45,7 @@ static class Support {
   public static int Mono(string exe,string args,string dir,string title="Échecs",string unset=null) {
     ProcessStartInfo info=new ProcessStartInfo("mono","\""+exe+"\" "+args){UseShellExecute=false,WorkingDirectory=dir};
     info.EnvironmentVariables["GAMBIT_TEST_LAUNCHER"]=Launcher;
-    info.EnvironmentVariables["GAMBIT_TEST_KEY"]=rsa.ToXmlString(false);
+    info.EnvironmentVariables["GAMBIT_TEST_KEY"]=PublicKey;
     info.EnvironmentVariables["GAMBIT_TEST_TITLE"]=title;
     if(unset!=null) info.EnvironmentVariables.Remove(unset);
     using(Process p=Process.Start(info)) { Assert.True(p.WaitForExit(120000)); return p.ExitCode; }
