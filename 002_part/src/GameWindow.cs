@@ -45,7 +45,7 @@ internal class GameWindow:Form{
    try{string acceptance=await core.ExecuteScriptAsync("(()=>{document.querySelector('#offlineBtn').click();return document.querySelectorAll('#mini img').length})()");File.WriteAllText("native-test.log","offline pieces "+acceptance);if(acceptance!="32")Environment.ExitCode=1;}catch(Exception ex){Program.Fail(ex);}
    Close();
   };
-  await core.AddScriptToExecuteOnDocumentCreatedAsync("window.gambitLauncher="+10007);
+  await core.AddScriptToExecuteOnDocumentCreatedAsync("window.gambitLauncher="+Program.Build);
   core.Navigate("https://gambit.local/Gambit.html");
   // A positive result updates the title and stops polling, a negative result retries after 15
   // minutes, and zero retries after 60 minutes.

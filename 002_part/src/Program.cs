@@ -96,9 +96,9 @@ static class Program {
 
   public static int CheckRelease(bool test) {
     try {
-      // The query value changes only every 36000000000 ticks (one hour), so checks within that
-      // span request the same URL.
-      byte[] sig=FetchRelease("latest.sig?check="+(DateTime.UtcNow.Ticks/36000000000L),2048);
+      // The query value changes only once an hour, so checks within that span request the same
+      // URL.
+      byte[] sig=FetchRelease("latest.sig?check="+(DateTime.UtcNow.Ticks/TimeSpan.TicksPerHour),2048);
       string[] p=Encoding.ASCII.GetString(sig).Trim().Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries);
       int v;
       // Returns 0 for no update; older versions are refused, and the current version is accepted
@@ -368,5 +368,5 @@ static class Program {
   /// <summary>
   /// Version floor for page updates; starts equal to Build and is raised by Game().
   /// </summary>
-  static int current=10007;
+  static int current=Build;
 }
