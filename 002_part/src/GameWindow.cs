@@ -50,6 +50,6 @@ internal class GameWindow:Form{
   // A positive result updates the title and stops polling, a negative result retries after 15
   // minutes, and zero retries after 60 minutes.
   if(!Program.smoke)
-  while(!IsDisposed){int minutes=await Task.Run(delegate{return Program.CheckWindows();});if(IsDisposed)return;if(minutes>0){Text=Program.WindowsReady?"Gambit • Mise à jour automatique à la fermeture":"Gambit • Mise à jour prête au prochain démarrage";return;}await Task.Delay(TimeSpan.FromMinutes(minutes<0?15:60));}
+  while(!IsDisposed){int result=await Task.Run(delegate{return Program.CheckWindows();});if(IsDisposed)return;if(result>0){Text=Program.WindowsReady?"Gambit • Mise à jour automatique à la fermeture":"Gambit • Mise à jour prête au prochain démarrage";return;}await Task.Delay(TimeSpan.FromMinutes(result<0?15:60));}
  }
 }
