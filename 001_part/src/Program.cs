@@ -18,7 +18,6 @@ internal class Installer
     /// same name, so all three must match.
     /// </summary>
     private static string name = "Gambit — Échecs.lnk";
-    private static string edge = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Microsoft\\Edge\\Application\\msedge.exe");
 
     private static void Extract(string resource, string target)
     {
