@@ -41,7 +41,6 @@ static class Program {
   /// read by OnExit and WindowsReady.
   /// </summary>
   static int ready;
-  static ResolveEventHandler f;
 
   /// <summary>
   /// Valid only after Main has set home.
@@ -112,7 +111,7 @@ static class Program {
         // Page signatures cover "Gambit:" plus version plus hash, so a launcher signature, which
         // covers "GambitWindows:", never verifies here.
         byte[] message=Encoding.UTF8.GetBytes("Gambit:"+v+":"+hash(content));
-        if(!rsa.VerifyData(message,System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA256"),Convert.FromBase64String(p[1]))) return -1;
+        if(!rsa.VerifyData(message,CryptoConfig.MapNameToOID("SHA256"),Convert.FromBase64String(p[1]))) return -1;
       }
       if(!test) {
         string updates=PathIn("Updates"); Directory.CreateDirectory(updates);
@@ -138,7 +137,7 @@ static class Program {
       rsa.PersistKeyInCsp=false;
       rsa.FromXmlString(key);
       byte[] message=Encoding.UTF8.GetBytes("GambitWindows:"+version+":"+hash(data));
-      return rsa.VerifyData(message,System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA256"),Convert.FromBase64String(sig));
+      return rsa.VerifyData(message,CryptoConfig.MapNameToOID("SHA256"),Convert.FromBase64String(sig));
     }
   }
 
@@ -289,7 +288,7 @@ static class Program {
           using(RSACryptoServiceProvider rsa=new RSACryptoServiceProvider()) {
             rsa.PersistKeyInCsp=false;
             rsa.FromXmlString(key);
-            if(!rsa.VerifyData(Encoding.UTF8.GetBytes("Gambit:"+v+":"+hash(data)),System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA256"),Convert.FromBase64String(p[1])))
+            if(!rsa.VerifyData(Encoding.UTF8.GetBytes("Gambit:"+v+":"+hash(data)),CryptoConfig.MapNameToOID("SHA256"),Convert.FromBase64String(p[1])))
               continue;
           }
           // Raising current makes later CheckRelease calls ignore pages that are not newer than
