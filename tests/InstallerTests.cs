@@ -16,8 +16,6 @@ public class InstallerTests {
     }
   }
 
-  static string[] Files(string home) { return Directory.GetFiles(home); }
-
   [Fact]
   public void FreshInstallWritesTheFilesAndShortcutsThenOpensGambit() {
     string home=Support.Fresh();
@@ -41,7 +39,7 @@ public class InstallerTests {
     Directory.CreateDirectory(home);
     File.WriteAllText(Path.Combine(home,"Gambit.html"),"old");
     Assert.StartsWith("Gambit est déjà installé.",Install(DialogResult.Yes,DialogResult.No)[0]);
-    Assert.Equal(5,Files(home).Length);
+    Assert.Equal(5,Directory.GetFiles(home).Length);
     Assert.True(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR"),Shortcut)));
     Assert.True(File.Exists(Shortcut));
   }
@@ -53,7 +51,7 @@ public class InstallerTests {
     string[] texts=Install(DialogResult.No,DialogResult.OK,DialogResult.OK);
     Assert.Equal("Retirer Gambit et ses deux raccourcis ?",texts[1]);
     Assert.StartsWith("Raccourcis et application retirés.",texts[2]);
-    Assert.Equal(new[]{Path.Combine(home,"WebView2-LICENSE.txt")},Files(home));
+    Assert.Equal(new[]{Path.Combine(home,"WebView2-LICENSE.txt")},Directory.GetFiles(home));
     Assert.False(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR"),Shortcut)));
     Assert.False(File.Exists(Shortcut));
   }
@@ -66,7 +64,7 @@ public class InstallerTests {
     Install(DialogResult.OK,DialogResult.No);
     Assert.Single(Install(DialogResult.Cancel));
     Assert.Equal(2,Install(DialogResult.No,DialogResult.Cancel).Length);
-    Assert.Equal(4,Files(home).Length);
+    Assert.Equal(4,Directory.GetFiles(home).Length);
     Assert.True(File.Exists(Shortcut));
   }
 
